@@ -230,9 +230,7 @@ namespace OfficeCleaner
                 if (code == null)
                 {
                     r.Ok = false;
-                    // Whole minutes only: a 90-second timeout is reported as "1분", and anything
-                    // under 60 seconds as "0분".
-                    r.Outcome = "시간 초과 (" + (timeout / 60) + "분)로 중단했습니다.";
+                    r.Outcome = "시간 초과 (" + FormatTime(TimeSpan.FromSeconds(timeout)) + ")로 중단했습니다.";
                 }
                 else if (Array.IndexOf(OkCodes, code.Value) >= 0)
                 {

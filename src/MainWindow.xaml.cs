@@ -142,10 +142,12 @@ namespace OfficeCleaner
 
         private void UpdateDeleteButton()
         {
-            // Delete is enabled when at least one program is checked or any related process is
-            // running. A run with no programs checked still closes processes and clears leftovers.
+            // Delete is enabled when at least one program is checked, any related process is
+            // running or any leftover is found. A run with no programs checked still closes
+            // processes and clears leftovers.
             bool any = _scan != null
-                && (_scan.Programs.Any(p => p.IsChecked) || _scan.RunningProcesses.Count > 0);
+                && (_scan.Programs.Any(p => p.IsChecked) || _scan.RunningProcesses.Count > 0
+                    || _scan.Folders.Count > 0 || _scan.RegistryKeys.Count > 0 || _scan.Shortcuts.Count > 0);
             BtnDelete.IsEnabled = !_busy && any;
         }
 

@@ -33,9 +33,7 @@ namespace OfficeCleaner
             {
                 var parts = new System.Collections.Generic.List<string>();
                 if (!string.IsNullOrEmpty(Version)) parts.Add(Version);
-                // Kind is always added, even when empty, which leaves a bare separator in the
-                // text.
-                parts.Add(Kind);
+                if (!string.IsNullOrEmpty(Kind)) parts.Add(Kind);
                 if (PerUser) parts.Add("이 사용자만");
                 return string.Join(" · ", parts);
             }

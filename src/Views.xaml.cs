@@ -101,4 +101,37 @@ namespace OfficeCleaner
 
         private void OnClose(object sender, RoutedEventArgs e) { Close(); }
     }
+
+    // 도움말 창. 프로그램을 쓰는 순서와 버전 · 저작권 · 홈페이지를 보여 준다.
+    public partial class ManualDialog : Window
+    {
+        public ManualDialog()
+        {
+            InitializeComponent();
+
+            HelpText.Text = AppInfo.KeepWords(string.Join("\n", new[]
+            {
+                "1. 프로그램을 켜면 이 PC의 오피스를 바로 찾습니다. 다시 찾으려면 [다시 찾기]를 누르세요.",
+                "2. 지울 프로그램에 체크하세요. 처음에는 찾은 프로그램이 모두 체크되어 있습니다.",
+                "3. 오른쪽 '함께 정리할 것'의 줄을 누르면 실행 중인 프로그램, 남은 폴더, 레지스트리, 바로가기 목록을 볼 수 있습니다.",
+                "4. [지우기]를 누르면 확인창이 뜹니다. '시험만 하기'에 체크하면 실제로 지우지 않고 할 일만 확인합니다.",
+                "5. 프로그램을 지운 뒤 남은 흔적을 다시 찾아서 함께 지웁니다.",
+                "6. 작업 기록은 프로그램이 있는 곳의 logs 폴더에 남고, 30일이 지나면 지워집니다.",
+                "7. 관리자 권한으로 실행해야 모든 프로그램과 흔적을 지울 수 있습니다.",
+                "8. 위쪽의 버전을 누르면 새 버전이 있는지 확인합니다.",
+                "9. 찾을 대상은 프로그램이 있는 곳의 settings.xml로 바꿀 수 있습니다."
+            }));
+
+            VersionText.Text = AppInfo.Title + " v" + AppInfo.Version;
+            CopyrightText.Text = AppInfo.CopyrightLine;
+            NoteText.Text = AppInfo.KeepWords(AppInfo.CopyrightNote);
+            HomeText.Text = AppInfo.Homepage;
+
+            MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };
+        }
+
+        private void OnHome(object sender, RoutedEventArgs e) { AppInfo.OpenHomepage(); }
+
+        private void OnClose(object sender, RoutedEventArgs e) { Close(); }
+    }
 }
