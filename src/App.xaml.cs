@@ -162,6 +162,7 @@ namespace OfficeCleaner
         public StepResult KillProcesses()
         {
             var killed = new System.Collections.Generic.List<string>();
+            var failed = new System.Collections.Generic.List<string>();
             var w = Stopwatch.StartNew();
             foreach (var proc in _cfg.Processes)
             {
@@ -177,8 +178,13 @@ namespace OfficeCleaner
                 if (DryRun) Log.Add("[시험] 끌 예정: " + cmd);
                 else
                 {
-                    try { RunHidden("taskkill.exe", "/f /t /im \"" + proc + "\"", 30); Log.Add("끔: " + cmd); }
-                    catch (Exception x) { Log.Add("끄기 실패: " + proc + " — " + x.Message); }
+                    try
+                    {
+                        int? code = RunHidden("taskkill.exe", "/f /t /im \"" + proc + "\"", 30);
+                        if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
+                        Log.Add("끔: " + cmd);
+                    }
+                    catch (Exception x) { Log.Add("끄기 실패: " + proc + " — " + x.Message); failed.Add(proc); continue; }
                 }
                 killed.Add(proc + " (" + count + "개)");
             }
@@ -187,8 +193,10 @@ namespace OfficeCleaner
             if (!DryRun && killed.Count > 0) System.Threading.Thread.Sleep(1000);
             return new StepResult
             {
-                Name = "실행 중인 프로그램 끄기", Ok = true, Dry = DryRun,
-                Outcome = killed.Count == 0 ? "켜져 있는 프로그램이 없었습니다."
+                Name = "실행 중인 프로그램 끄기", Ok = failed.Count == 0, Dry = DryRun,
+                Outcome = failed.Count > 0 ? "끄지 못했습니다: " + string.Join(", ", failed)
+                                             + (killed.Count > 0 ? " · 껐습니다: " + string.Join(", ", killed) : "")
+                          : killed.Count == 0 ? "켜져 있는 프로그램이 없었습니다."
                           : (DryRun ? "끌 예정: " : "껐습니다: ") + string.Join(", ", killed),
                 Elapsed = w.Elapsed
             };
