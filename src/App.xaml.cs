@@ -124,7 +124,7 @@ namespace OfficeCleaner
                                               + (dryRun ? "_시험" : "") + ".txt");
             }
             catch { FilePath = null; }
-            Add("모든 오피스 완전 삭제 v" + AppInfo.Version
+            Add(AppInfo.Title + " v" + AppInfo.Version
                 + (dryRun ? "  [시험: 실제로 지우지 않음]" : ""));
             Add("PC: " + Environment.MachineName + "  사용자: " + Environment.UserName);
         }

@@ -25,7 +25,7 @@ namespace OfficeCleaner
         public MainWindow()
         {
             InitializeComponent();
-            Title = "모든 오피스 완전 삭제 v" + AppInfo.Version;
+            Title = AppInfo.Title + " v" + AppInfo.Version;
             ChipVersion.Text = "v" + AppInfo.Version;
             ChipOs.Text = Environment.Is64BitOperatingSystem ? "Windows 64비트" : "Windows 32비트";
 
@@ -39,7 +39,7 @@ namespace OfficeCleaner
             string warn;
             _cfg = Settings.Load(out warn);
             if (warn != null)
-                MessageBox.Show(warn, "모든 오피스 완전 삭제", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(warn, AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
 
             Loaded += OnLoaded;
         }
@@ -268,7 +268,7 @@ namespace OfficeCleaner
             {
                 SetStatus("작업 중 오류가 났습니다: " + error.Message, "StErr");
                 MessageBox.Show("작업 중 오류가 났습니다.\n\n" + error.Message,
-                                "모든 오피스 완전 삭제", MessageBoxButton.OK, MessageBoxImage.Error);
+                                AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             // A partial run still shows its result list after an error. fail counts only the steps
@@ -300,7 +300,7 @@ namespace OfficeCleaner
             var r = MessageBox.Show(
                 "지우는 중입니다.\n지금 닫으면 진행 중인 삭제가 중간에 멈춰서 오피스가 "
                 + "반쯤 지워진 상태로 남을 수 있습니다.\n\n그래도 닫을까요?",
-                "모든 오피스 완전 삭제", MessageBoxButton.YesNo,
+                AppInfo.Title, MessageBoxButton.YesNo,
                 MessageBoxImage.Warning, MessageBoxResult.No);
             if (r != MessageBoxResult.Yes) e.Cancel = true;
         }
