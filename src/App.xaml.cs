@@ -163,7 +163,7 @@ namespace OfficeCleaner
         {
             var killed = new System.Collections.Generic.List<string>();
             var failed = new System.Collections.Generic.List<string>();
-            var w = Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             foreach (var proc in _cfg.Processes)
             {
                 string name = Path.GetFileNameWithoutExtension(proc);
@@ -198,7 +198,7 @@ namespace OfficeCleaner
                                              + (killed.Count > 0 ? " · 껐습니다: " + string.Join(", ", killed) : "")
                           : killed.Count == 0 ? "켜져 있는 프로그램이 없었습니다."
                           : (DryRun ? "끌 예정: " : "껐습니다: ") + string.Join(", ", killed),
-                Elapsed = w.Elapsed
+                Elapsed = sw.Elapsed
             };
         }
 
