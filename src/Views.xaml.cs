@@ -21,8 +21,7 @@ namespace OfficeCleaner
             var names = new List<string>();
             // Only the first 6 names are listed. For 9 programs, six lines are shown followed by
             // "외 3개".
-            foreach (var p in programs.Count > 6 ? programs.GetRange(0, 6)
-                              : (IEnumerable<UninstallEntry>)programs)
+            foreach (var p in programs.Count > 6 ? programs.GetRange(0, 6) : programs)
                 names.Add("· " + p.DisplayName);
             if (programs.Count > 6) names.Add("외 " + (programs.Count - 6) + "개");
             // When no program is checked the list shows "없음". Running processes and leftovers are
